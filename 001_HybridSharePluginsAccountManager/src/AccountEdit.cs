@@ -1,0 +1,70 @@
+using System.Reflection;
+using Glade;
+using Niry.Utils;
+using HybridShare.GUI.Base;
+using HybridShare.GUI;
+
+namespace HybridShare.Plugins.AccountManager
+{
+	public class AccountEdit : GladeDialog
+	{
+		[Widget] private Gtk.CheckButton checkSecureAuth;
+		[Widget] private Gtk.Entry entryUsername;
+		[Widget] private Gtk.Entry entryPassword;
+		
+		public AccountEdit() : base ("dialog", new XML((Assembly) null, "AccountEdit.glade", "dialog", null))
+		{
+			// set the lock image
+			checkSecureAuth.Image = StockIcons.GetImage("Lock", 22);
+		}
+		
+		//
+		// Properties
+		//
+		public bool SecureAuthentication
+		{
+			get { return checkSecureAuth.Active; }
+			set { checkSecureAuth.Active = value; }
+		}
+
+		public string Username
+		{
+			get {
+				if (TextUtils.IsEmpty(entryUsername.Text))
+					return null;
+				return entryUsername.Text;
+			}
+			set { entryUsername.Text = value; }
+		}
+		
+		public string Password
+		{
+			get {
+				if (TextUtils.IsEmpty(entryPassword.Text))
+					return null;
+				return entryPassword.Text;
+			}
+			set { entryPassword.Text = value; }
+		}
+
+		public AccountInfo Account
+		{
+			get {
+				AccountInfo account = new AccountInfo();
+				account.Name = Username;
+				account.Password = Password;
+				account.HasAuth = SecureAuthentication;
+				account.IsDefault = false;
+				
+				return account;
+			}
+			set {
+				AccountInfo account = value;
+				
+				Username = account.Name;
+				Password = account.Password;
+				SecureAuthentication = account.HasAuth;
+			}
+		}
+	}
+}

@@ -1,0 +1,332 @@
+using System;
+using System.Collections;
+using Gtk;
+using Niry;
+using Niry.GUI.Gtk2;
+using HybridShare.Protocol;
+
+namespace HybridShare.Plugins.PartialDownloads
+{
+	/// <summary>
+	/// Grid of transfers with two maps from transfer info to row node: one for live FileInfo
+	/// transfers and one for IncompleteFileInfo entries, both feeding a single NodeStore.
+	/// </summary>
+	public class TransfersViewer : NodeView
+	{
+		public NodeStore Store {
+			get { return this.store; }
+		}
+	
+		internal uint timeout;
+		
+		public TransfersViewer()
+		{
+			this.incompleteTreeNode = Hashtable.Synchronized(new Hashtable());
+			this.treeNode = Hashtable.Synchronized(new Hashtable());
+		
+			this.store = new NodeStore(typeof(TransferNode));
+			
+			this.HeadersVisible = true;
+			this.Reorderable = true;
+			
+			this.NodeStore = this.store;
+			
+			this.popupMenu = new PopupMenu();
+			this.popupMenu.AddImageItem(Stock.Remove, new EventHandler(this.OnRemove));
+
+			Gtk.TreeViewColumn col;
+			col = this.AppendColumn("", new CellRendererPixbuf(), "pixbuf", 0);
+		
+			col = this.AppendColumn("File Name", new CellRendererText(), "text", 1);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("User", new CellRendererText(), "text", 2);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("Size", new CellRendererText(), "text", 3);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("Completed", new CellRendererText(), "text", 4);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("Speed", new CellRendererText(), "text", 5);
+			col.Resizable = true;
+			
+			// This column has no model index; its cell is filled per row by BitArrayData from the
+			// node's Progress.
+			col = this.AppendColumn("Progress", new CellRendererBitArray(), new NodeCellDataFunc(this.BitArrayData));
+			col.Resizable = true;
+			
+			col = this.AppendColumn("%", new CellRendererText(), "text", 7);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("Status", new CellRendererText(), "text", 8);
+			col.Resizable = true;
+			
+			col = this.AppendColumn("Time Remaining", new CellRendererText(), "text", 9);
+			col.Resizable = true;
+			
+			this.timeoutRet = true;
+			// Fires every 60000 ms (one minute) on the GLib main loop; the returned id is kept so
+			// the source can be referred to later.
+			this.timeout = GLib.Timeout.Add(60000, new GLib.TimeoutHandler(this.RemoveFinishedTimeout));
+		}
+		
+		internal bool timeoutRet = true;
+		
+		public void Add(FileInfo fileInfo)
+		{
+			lock (this.treeNode) {
+				// Exact type check: a subclass of FileReceiver skips the initialization test and
+				// the incomplete-entry handover.
+				if (fileInfo.GetType() == typeof(FileReceiver)) {
+					if (!((FileReceiver)fileInfo).IsInitialized)
+						return;
+						
+					// An initialized receiver takes over the matching incomplete row: its parts
+					// and saved size are copied in and that row is removed before the new row is
+					// added.
+					this.RemoveIncomplete((FileReceiver)fileInfo);
+				}
+				
+				// Duplicate adds for the same key are ignored, so the first node and its status
+				// stay in place.
+				if (!this.treeNode.ContainsKey(fileInfo)) {
+					TransferNode fileNode = new TransferNode(fileInfo);
+					
+					this.treeNode.Add(fileInfo, fileNode);
+					this.store.AddNode(fileNode);
+				}
+			}
+		}
+		
+		public void Add(FileInfo fileInfo, string status)
+		{
+			lock (this.treeNode) {
+				if (fileInfo.GetType() == typeof(FileReceiver)) {
+					if (!((FileReceiver)fileInfo).IsInitialized)
+						return;
+						
+					this.RemoveIncomplete((FileReceiver)fileInfo);
+				}
+				
+				if (!this.treeNode.ContainsKey(fileInfo)) {
+					TransferNode fileNode = new TransferNode(fileInfo, status);
+					
+					this.treeNode.Add(fileInfo, fileNode);
+					this.store.AddNode(fileNode);
+				}
+			}
+		}
+		
+		public void Add(IncompleteFileInfo fileInfo)
+		{
+			lock (this.incompleteTreeNode) {
+				if (!this.incompleteTreeNode.ContainsKey(fileInfo)) {
+					TransferNode incompleteNode = new TransferNode(fileInfo);
+					this.store.AddNode(incompleteNode);
+
+					this.incompleteTreeNode.Add(fileInfo, incompleteNode);
+				}
+			}	
+		}
+		
+		public TransferNode GetNode(FileInfo fileInfo)
+		{		
+			if (this.treeNode.ContainsKey(fileInfo))
+				return (TransferNode)this.treeNode[fileInfo];
+																	
+			return null;			
+		}
+		
+		public TransferNode GetNode(IncompleteFileInfo fileInfo)
+		{
+			if (this.incompleteTreeNode.ContainsKey(fileInfo))
+				return (TransferNode)this.incompleteTreeNode[fileInfo];
+				
+			return null;
+		}
+		
+		public void Remove(FileInfo fileInfo)
+		{
+			TransferNode node = this.GetNode(fileInfo);
+			
+			if (node != null) {
+				// The node's own timeout is stopped before its row leaves the store.
+				node.RemoveTimeout();
+				this.store.RemoveNode(node);
+			}
+					
+			// The key is removed even when no node was found, so a missing entry is a no-op.
+			this.treeNode.Remove(fileInfo);
+		}
+		
+		public void Remove(IncompleteFileInfo fileInfo)
+		{
+			TransferNode node = this.GetNode(fileInfo);
+			
+			if (node != null) {
+				node.RemoveTimeout();
+				this.store.RemoveNode(node);
+			}
+			
+			this.incompleteTreeNode.Remove(fileInfo);
+		}
+		
+		public void AddMenuPause()
+		{
+			this.popupMenu.AddImageItem("Pause", new EventHandler(this.OnPause));	
+		}
+		
+		public void AddMenuResume()
+		{
+			this.popupMenu.AddImageItem("Resume", new EventHandler(this.OnResume));	
+		}
+		
+		public void AddMenuClearCompleted()
+		{
+			this.popupMenu.AddImageItem("Clear Completed", new EventHandler(this.OnClearCompleted));	
+		}
+		
+		protected override bool OnButtonPressEvent(Gdk.EventButton evnt)
+		{
+			if (evnt.Button == 3) {
+				this.ShowPopup();
+				
+				Gtk.TreePath path;
+				this.GetPathAtPos((int)evnt.X, (int)evnt.Y, out path);
+				
+				// When the click lands on an already selected row, the event is consumed so the
+				// default handler does not change the selection the menu acts on.
+				if (path != null && this.Selection.PathIsSelected(path))
+					return true;
+			}
+			
+			return base.OnButtonPressEvent(evnt);
+		}
+		
+		private void BitArrayData(TreeViewColumn tree_column, CellRenderer cell, ITreeNode node)
+		{
+			BitArray pi = ((TransferNode)node).Progress;
+			
+			((CellRendererBitArray)cell).BitArray = pi;
+		}
+		
+		private void RemoveIncomplete(FileReceiver fileRecv)
+		{
+			if (this.incompleteTreeNode.Keys == null)
+				return;
+
+			IncompleteFileInfo src = IncompleteFileInfo.GetFileInfo(fileRecv);
+			
+			IncompleteFileInfo info = null;
+			
+			// Matching uses Equals rather than a hash lookup, so a key is found even when its hash
+			// differs from the freshly built src.
+			foreach (IncompleteFileInfo tmpInfo in this.incompleteTreeNode.Keys) {
+				if (tmpInfo.Equals(src)) {
+					info = tmpInfo;
+					break;
+				}
+			}
+					
+			if (info != null) {
+				// Parts and saved size must be copied before Remove drops the only reference held
+				// here to the incomplete entry.
+				fileRecv.SetIncompletePart(info.Parts);
+				fileRecv.SavedSize = info.GetCurrentSize();
+				
+				this.Remove(info);
+			}
+		}
+		
+		private bool RemoveFinishedTimeout()
+		{
+			// Returning false from a GLib timeout handler unregisters it, so clearing timeoutRet
+			// stops the once-a-minute cleanup for good.
+			if (this.timeoutRet) {
+				this.RemoveFinished();
+			}
+			
+			return this.timeoutRet;
+		}
+		
+		private void OnRemove(object sender, EventArgs args)
+		{
+			Gtk.Application.Invoke(delegate {
+				if (this.NodeSelection.SelectedNode == null)
+					return;
+			});
+			
+			if (RemoveMenu != null)
+				RemoveMenu(this, this.NodeSelection.SelectedNode);
+		}
+		
+		private void OnPause(object sender, EventArgs args)
+		{
+			Gtk.Application.Invoke(delegate {
+				if (this.NodeSelection.SelectedNode == null)
+					return;
+			});
+			
+			if (this.PauseMenu != null)
+				this.PauseMenu(this, this.NodeSelection.SelectedNode);
+		}
+		
+		private void OnResume(object sender, EventArgs args)
+		{
+			Gtk.Application.Invoke(delegate {
+				if (this.NodeSelection.SelectedNode == null)
+					return;
+			});
+			
+			if (ResumeMenu != null)
+				ResumeMenu(this, this.NodeSelection.SelectedNode);
+		}
+		
+		private void OnClearCompleted(object sender, EventArgs args)
+		{
+			Gtk.Application.Invoke(delegate {
+				this.RemoveFinished();
+			});
+		}
+		
+		private void ShowPopup()
+		{
+			if (this.popupMenu != null) {
+				this.popupMenu.Popup();
+				this.popupMenu.ShowAll();
+			}
+		}
+		
+		private void RemoveFinished()
+		{
+			// Entries are copied to an array first because Remove deletes from treeNode, and
+			// removing from a Hashtable while enumerating it throws.
+			DictionaryEntry[] dic = new DictionaryEntry[this.treeNode.Count];
+			this.treeNode.CopyTo(dic, 0);
+			
+			foreach (DictionaryEntry entry in dic) {
+				TransferNode node = entry.Value as TransferNode;
+				
+				// Status is compared by exact text, so only nodes whose status is the string
+				// "Finished" are removed here.
+				if (node.Status == "Finished")
+					this.Remove((FileInfo)entry.Key);
+			}
+		}
+		
+		
+		public event ObjectEventHandler RemoveMenu;
+		public event ObjectEventHandler ResumeMenu;
+		public event ObjectEventHandler PauseMenu;
+		
+		private Hashtable incompleteTreeNode;
+		
+		private Hashtable treeNode;
+		
+		private PopupMenu popupMenu;
+		
+		private NodeStore store;
+	}
+}
