@@ -10,6 +10,8 @@ using HybridShare.Protocol;
 using Niry.GUI.Gtk2;
 using Niry.Network;
 using Niry.Utils;
+using FileUtils = Niry.Utils.FileUtils;
+using Timeout = GLib.Timeout;
 
 namespace HybridShare.Plugins.PartialDownloads
 {

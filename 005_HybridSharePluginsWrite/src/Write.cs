@@ -5,13 +5,10 @@ using Glade;
 using Gdk;
 
 using Niry.Utils;
-using Niry.R;
 using Niry.Network;
 using Niry.GUI.Gtk2;
 
 using HybridShare.PluginLib;
-using HybridShare.R;
-using HybridShare.Applications;
 using HybridShare.GUI;
 using HybridShare.GUI.Base;
 using HybridShare.GUI.Glue;
