@@ -32,7 +32,7 @@ bin/Mono/bin/mono.exe:
 	ln -sf $$(command -v mono) $@
 
 bin/Tests.dll: all $(wildcard tests/*.cs)
-	$(MCS) $(PKGS) -target:library -r:nunit.framework -r:bin/HybridShare.exe \
+	$(MCS) $(PKGS) -target:library -pkg:nunit -r:bin/HybridShare.exe \
 		$(addprefix -r:,$(PLUGINS)) -out:$@ $(wildcard tests/*.cs)
 
 test: bin/Tests.dll

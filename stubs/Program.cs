@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Niry;
 using Niry.Network;
 using HybridShare.GUI;
@@ -11,6 +12,8 @@ using HybridShare.GUI.Dialogs;
 using HybridShare.GUI.Dialogs.LoginDialog;
 using HybridShare.PluginLib;
 using HybridShare.Protocol;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace HybridShare.PluginLib
 {

@@ -42,7 +42,7 @@ namespace HybridShare.Plugins.AccountManager
 					AccountEdit dialog = new AccountEdit();
 					ResponseType resp = (ResponseType) dialog.Run();
 					
-					if (resp == ResponseType.Ok)
+					if (resp == ResponseType.Ok && dialog.Username != null)
 						accountsViewer.Store.AddNew(dialog.Account);
 					
 					dialog.Destroy();
@@ -62,7 +62,7 @@ namespace HybridShare.Plugins.AccountManager
 						dialog.Account = accountsViewer.Store.GetAccountInfo(selPath);
 						
 						ResponseType resp = (ResponseType) dialog.Run();
-						if (resp == ResponseType.Ok)
+						if (resp == ResponseType.Ok && dialog.Username != null)
 							accountsViewer.Store.Edit(selPath, dialog.Account);
 						
 						dialog.Destroy();

@@ -149,11 +149,8 @@ namespace HybridShare.Plugins.AccountManager
 			foreach (object[] obj in this)
 				accounts.Add(obj[0]);
 			
-			if (accounts.Count > 0)
-			{
-				AccountInfo[] info = (AccountInfo[]) accounts.ToArray(typeof(AccountInfo));
-				XmlAccounts.Write(info);
-			}
+			AccountInfo[] info = (AccountInfo[]) accounts.ToArray(typeof(AccountInfo));
+			XmlAccounts.Write(info);
 		}
 		
 		private string GetName(string name)

@@ -53,7 +53,7 @@ namespace HybridShare.Plugins.PartialDownloads
 		string remaining;
 		
 		object fileInfo;
-		internal int byteToEnd;
+		internal long byteToEnd;
 		internal int byteSpeed = -1;
 		internal uint timeout;
 		internal bool timeoutRet = true;
@@ -183,13 +183,13 @@ namespace HybridShare.Plugins.PartialDownloads
 			Type type = fi.GetType ();
 			if (type == typeof(FileSender)) {
 				FileSender sender = fi as FileSender;
-				// Remaining bytes are cast to int, so the value wraps for transfers with more than
-				// int.MaxValue bytes left.
-				byteToEnd = (int) (sender.Size - sender.SendedSize);
+				// Remaining bytes stay a long, so transfers with more than int.MaxValue bytes left
+				// don't wrap.
+				byteToEnd = sender.Size - sender.SendedSize;
 				
 			} else if (type == typeof(FileReceiver)) {
 				FileReceiver receiver = fi as FileReceiver;
-				byteToEnd = (int) (receiver.Size - receiver.SavedSize);
+				byteToEnd = receiver.Size - receiver.SavedSize;
 			}
 			byteSpeed = (int) fi.Speed;
 			speed = FileUtils.GetSizeString (byteSpeed) + "/s";
@@ -309,9 +309,8 @@ namespace HybridShare.Plugins.PartialDownloads
             int quantity = (int) (length / 5120);
             if (length % 5120 != 0)
                 quantity++;
-            // Starts from the full length and subtracts downloaded ranges, so current ends as
-            // bytes done.
-            current = length;
+            // Starts from zero and adds the downloaded ranges, so current ends as bytes done.
+            current = 0;
             
             // Array de bits, inicia com todos setados como true
             BitArray bitArray = new BitArray (quantity, true);
@@ -328,9 +327,9 @@ namespace HybridShare.Plugins.PartialDownloads
                 // FormatException or IndexOutOfRangeException.
                 int start = int.Parse (range [0]);
                 int end = int.Parse (range [1]);
-                // Subtracts (end - start) blocks though start..end inclusive covers one more, e.g.
-                // "0-1" subtracts 5120 while clearing two blocks.
-                current -= (end - start) * 5120L;
+                // start..end is inclusive, e.g. "0-1" adds two blocks; the file's last block may
+                // be short of 5120 bytes.
+                current += Math.Min ((end + 1) * 5120L, length) - start * 5120L;
                 
                 for (; start <= end; start++)
                     bitArray.Set (start, false); 

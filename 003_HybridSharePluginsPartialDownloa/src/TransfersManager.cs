@@ -86,12 +86,12 @@ namespace HybridShare.Plugins.PartialDownloads
 					// matches neither branch and only triggers a redraw.
 					if (type == typeof(FileReceiver)) {
 						FileReceiver receiver = node.FileInfo as FileReceiver;
+						// Abort comes first, so the Aborted event finds the node still there and
+						// the row is removed after it.
+						receiver.Abort ();
 						Dispatch.GUIRun (delegate {
-							// The row is queued for removal before Abort, so the Aborted event
-							// finds no node and adds the receiver again as an aborted row.
 							Downloads.Remove (receiver);
 						});
-						receiver.Abort ();
 					} else if (type == typeof(IncompleteFileInfo)) {
 						IncompleteFileInfo info = node.FileInfo as IncompleteFileInfo;
 						// The saved incomplete record is deleted before its row is removed.
@@ -126,6 +126,7 @@ namespace HybridShare.Plugins.PartialDownloads
 							Downloads.Remove (receiver);
 						});
 						IncompleteFileInfo info = IncompleteFileInfo.GetFileInfo (receiver);
+						IncompleteManager.Add (info);
 						Dispatch.GUIRun (delegate {
 							Downloads.Add (info);
 						});

@@ -237,6 +237,7 @@ namespace HybridShare.Plugins.PartialDownloads
 				fileRecv.SavedSize = info.GetCurrentSize();
 				
 				this.Remove(info);
+				IncompleteManager.Delete(info);
 			}
 		}
 		

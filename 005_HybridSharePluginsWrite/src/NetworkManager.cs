@@ -38,7 +38,7 @@ namespace HybridShare.Plugins.Write
             UserInfo userInfo = peer.Info as UserInfo;
             if (userInfo.SecureAuthentication)
             {
-                string srcPassword = CryptoUtils.SHA1String(XmlSettings.Password + userInfo.Name);
+                string srcPassword = CryptoUtils.SHA1String(XmlSettings.Password + MyInfo.GetInstance().Name);
                 return srcPassword == password;
             }
             return XmlSettings.Password == password;
@@ -77,6 +77,7 @@ namespace HybridShare.Plugins.Write
             XmlRequest xml = new XmlRequest();
             xml.FirstTag = "write-logout";
             peer.Send(xml.GenerateXml());
+            writeAccess.Remove(peer);
         }
         #region CmdManager
         private static void OnAddProtocolCmds(P2PManager p2pManager)

@@ -20,12 +20,12 @@ namespace HybridShare.Plugins.Write
 				string filepath = Path.Combine(MyInfo.SettingsPath, "Write.xml");
 									   
 			    Read(filepath);
-				if (WritablePath == null)
-                    WritablePath = MyInfo.SharedPaths[0];
 			}
             catch (Exception e) {
                 Debug.Log("Write Load Settings: {0}", e.Message);
             }
+			if (WritablePath == null)
+                WritablePath = MyInfo.SharedPaths[0];
 		}
 		
 		public static void Save()
