@@ -5,6 +5,7 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using NUnit.Framework;
 using Niry.Network;
 using HybridShare;
@@ -37,6 +38,7 @@ public class Host
 		Environment.SetEnvironmentVariable("HYBRIDSHARE_GROUPS", "Work=dave");
 
 		Gtk.Application.Init();
+		GLib.Timeout.Add(100, AnswerMessages);
 		Program = new Program();
 		Assert.IsTrue(Program.Start());
 		Pump(delegate { return P2PManager.KnownPeers.Count == 2; });
@@ -57,6 +59,54 @@ public class Host
 
 	public delegate bool Condition();
 
+	// Titles of the message dialogs shown; each is answered at once, since no person is there
+	public static ArrayList Messages = ArrayList.Synchronized(new ArrayList());
+
+	static bool AnswerMessages()
+	{
+		foreach (Gtk.Window window in Gtk.Window.ListToplevels()) {
+			if (window is Gtk.MessageDialog && window.Visible) {
+				Messages.Add(window.Title);
+				((Gtk.Dialog) window).Respond(Gtk.ResponseType.Ok);
+			}
+		}
+		return true;
+	}
+
+	// A file of random bytes at path under the shared folder
+	public static string SharedFile(string path, int size)
+	{
+		string file = Path.Combine(Path.Combine(Home, "Shared"), path);
+		Directory.CreateDirectory(Path.GetDirectoryName(file));
+		byte[] data = new byte[size];
+		new Random().NextBytes(data);
+		File.WriteAllBytes(file, data);
+		return file;
+	}
+
+	// A private field or the result of a private method, of an object or of a static class
+	public static object Field(object target, string name)
+	{
+		Type type = (target is Type) ? (Type) target : target.GetType();
+		for (; type.GetField(name, Any) == null; type = type.BaseType);
+		return type.GetField(name, Any).GetValue(target is Type ? null : target);
+	}
+
+	public static object Call(object target, string name, params object[] args)
+	{
+		Type type = (target is Type) ? (Type) target : target.GetType();
+		for (; type.GetMethod(name, Any) == null; type = type.BaseType);
+		return type.GetMethod(name, Any).Invoke(target is Type ? null : target, args);
+	}
+
+	// Raises one of the program's events, as the program does
+	public static object Raise(string name, object sender)
+	{
+		return ((Delegate) Field(Program, name)).DynamicInvoke(sender);
+	}
+
+	const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
 	// Runs the main loop until the condition holds; false after 10 seconds
 	public static bool Pump(Condition done)
 	{
@@ -69,5 +119,83 @@ public class Host
 			System.Threading.Thread.Sleep(10);
 		}
 		return true;
+	}
+}
+
+// What the transfer events tell of the file called name
+public class Transfer : IDisposable
+{
+	public FileReceiver Receiver;
+	public FileSender Sender;
+	public int Parts;
+	public bool Finished, DownloadAborted, UploadAborted;
+	public event Niry.BlankEventHandler Part;
+	string name;
+
+	public Transfer(string name)
+	{
+		this.name = name;
+		DownloadManager.Started += OnStarted;
+		DownloadManager.ReceivedPart += OnPart;
+		DownloadManager.Finished += OnFinished;
+		DownloadManager.Aborted += OnAborted;
+		UploadManager.Started += OnStarted;
+		UploadManager.SendedPart += OnPart;
+		UploadManager.Aborted += OnAborted;
+	}
+
+	public void Dispose()
+	{
+		DownloadManager.Started -= OnStarted;
+		DownloadManager.ReceivedPart -= OnPart;
+		DownloadManager.Finished -= OnFinished;
+		DownloadManager.Aborted -= OnAborted;
+		UploadManager.Started -= OnStarted;
+		UploadManager.SendedPart -= OnPart;
+		UploadManager.Aborted -= OnAborted;
+	}
+
+	// Asks the owner end for its shared file at path ("/name"), saved in Downloads
+	public static Transfer Request(string path, int size)
+	{
+		Host.SharedFile(path.Substring(1), size);
+		Transfer transfer = new Transfer(Path.GetFileName(path));
+		DownloadManager.Accept(Host.Asker, 0, path, Path.Combine(Path.Combine(Host.Home, "Downloads"), path.Substring(1)));
+		Cmd.RequestFile(Host.Asker, path);
+		return transfer;
+	}
+
+	void OnStarted(object info)
+	{
+		if (((HybridShare.Protocol.FileInfo) info).Name != name)
+			return;
+		if (info is FileReceiver)
+			Receiver = (FileReceiver) info;
+		else
+			Sender = (FileSender) info;
+	}
+
+	void OnPart(object info)
+	{
+		if (((HybridShare.Protocol.FileInfo) info).Name == name && info is FileSender) {
+			Parts++;
+			if (Part != null)
+				Part(info);
+		}
+	}
+
+	void OnFinished(object info)
+	{
+		Finished |= ((HybridShare.Protocol.FileInfo) info).Name == name;
+	}
+
+	void OnAborted(object info)
+	{
+		if (((HybridShare.Protocol.FileInfo) info).Name != name)
+			return;
+		if (info is FileReceiver)
+			DownloadAborted = true;
+		else
+			UploadAborted = true;
 	}
 }
