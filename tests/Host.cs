@@ -37,17 +37,18 @@ public class Host
 		Environment.SetEnvironmentVariable("HYBRIDSHARE_PEERS", "127.0.0.1:" + port);
 		Environment.SetEnvironmentVariable("HYBRIDSHARE_GROUPS", "Work=dave");
 
+		DateTime started = DateTime.Now;
 		Gtk.Application.Init();
 		GLib.Timeout.Add(100, AnswerMessages);
 		Program = new Program();
 		Assert.IsTrue(Program.Start());
 		Pump(delegate { return P2PManager.KnownPeers.Count == 2; });
-		foreach (PeerSocket peer in P2PManager.KnownPeers.Values) {
-			if (Asker == null)
-				Asker = peer;
-			else
+		Pump(delegate { return DateTime.Now > started.AddSeconds(1); });
+		// alice as the Network viewer shows her asks; the other end answers
+		Asker = Program.MainWindow.NetworkViewer.GetUsersOfGroup(null)[0].Peer;
+		foreach (PeerSocket peer in P2PManager.KnownPeers.Values)
+			if (peer != Asker)
 				Owner = peer;
-		}
 	}
 
 	[TearDown]
