@@ -34,6 +34,7 @@ bin/Mono/bin/mono.exe:
 bin/Tests.dll: all $(wildcard tests/*.cs)
 	$(MCS) $(PKGS) -target:library -pkg:nunit -r:bin/HybridShare.exe \
 		$(addprefix -r:,$(PLUGINS)) -out:$@ $(wildcard tests/*.cs)
+	cp tests/Tests.dll.config bin/
 
 test: bin/Tests.dll
 	cd bin && xvfb-run -a nunit-console -nologo -noshadow Tests.dll

@@ -37,13 +37,12 @@ public class Host
 		Environment.SetEnvironmentVariable("HYBRIDSHARE_PEERS", "127.0.0.1:" + port);
 		Environment.SetEnvironmentVariable("HYBRIDSHARE_GROUPS", "Work=dave");
 
-		DateTime started = DateTime.Now;
 		Gtk.Application.Init();
 		GLib.Timeout.Add(100, AnswerMessages);
 		Program = new Program();
 		Assert.IsTrue(Program.Start());
 		Pump(delegate { return P2PManager.KnownPeers.Count == 2; });
-		Pump(delegate { return DateTime.Now > started.AddSeconds(1); });
+		Pump(delegate { return false; }, 1);
 		// alice as the Network viewer shows her asks; the other end answers
 		Asker = Program.MainWindow.NetworkViewer.GetUsersOfGroup(null)[0].Peer;
 		foreach (PeerSocket peer in P2PManager.KnownPeers.Values)
@@ -108,10 +107,10 @@ public class Host
 
 	const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-	// Runs the main loop until the condition holds; false after 10 seconds
-	public static bool Pump(Condition done)
+	// Runs the main loop until the condition holds; false after the seconds given
+	public static bool Pump(Condition done, double seconds = 10)
 	{
-		DateTime end = DateTime.Now.AddSeconds(10);
+		DateTime end = DateTime.Now.AddSeconds(seconds);
 		while (!done()) {
 			if (DateTime.Now > end)
 				return false;

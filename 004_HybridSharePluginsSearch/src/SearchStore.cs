@@ -33,7 +33,7 @@ namespace HybridShare.Plugins.Search
 			fIter = TreeIter.Zero;
 
 			SetSortColumnId (COL_NAME, SortType.Ascending);
-			DefaultSortFunc = new TreeIterCompareFunc (StoreSortFunc);
+			SetSortFunc (COL_NAME, new TreeIterCompareFunc (StoreSortFunc));
 		}
 
 		public void AddFile (UserInfo userInfo, string path)
