@@ -188,8 +188,10 @@ namespace HybridShare.Protocol
 			SHA1 = (string) xml.Attributes["sha1"];
 			string parts = (string) xml.Attributes["parts"];
 			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(savePath));
-			// the parts of a file asked by checksum go into the file already there
-			stream = new FileStream(savePath, (parts != null) ? FileMode.OpenOrCreate : FileMode.Create);
+			// the parts of a file asked by checksum go into the file already there, which more
+			// than one peer may be answering
+			stream = new FileStream(savePath, (parts != null) ? FileMode.OpenOrCreate : FileMode.Create,
+			                        FileAccess.Write, FileShare.ReadWrite);
 			if (parts != null)
 				SetIncompletePart(parts);
 		}
