@@ -18,4 +18,14 @@ public class StartTest
 		Assert.AreEqual(2, window.NotebookViewer.NPages);
 		Assert.AreEqual("alice", XmlAccounts.GetDefault().Name);
 	}
+
+	[Test]
+	public void ThePeerShowsOnlineInTheNetworkTab()
+	{
+		UserInfo[] users = Host.Program.MainWindow.NetworkViewer.GetUsersOfGroup("Friends");
+		Assert.AreEqual(1, users.Length);
+		Assert.AreEqual("alice", users[0].Name);
+		Assert.IsTrue(users[0].IsOnline);
+		Assert.AreEqual(2, P2PManager.KnownPeers.Count);
+	}
 }
