@@ -134,6 +134,7 @@ namespace HybridShare.GUI
 
 		public NotebookViewer()
 		{
+			NetworkViewer.ShowAll();
 			AppendPage(NetworkViewer, new Label("Network"));
 		}
 
