@@ -12,9 +12,11 @@ public class TransfersPaneTest
 	TransfersViewer downloads = TransfersManager.Downloads;
 	TransfersViewer uploads = TransfersManager.Uploads;
 
-	static void Menu(string handler, TransferNode node)
+	// Chooses the row's menu item, as a right click on it does
+	static void Menu(TransfersViewer viewer, string item, TransferNode node)
 	{
-		Host.Call(typeof(TransfersManager), handler, null, node);
+		viewer.NodeSelection.SelectNode(node);
+		Host.Call(viewer, item, null, null);
 	}
 
 	[Test]
@@ -41,14 +43,14 @@ public class TransfersPaneTest
 	{
 		using (Transfer transfer = Transfer.Request("/remove.bin", 200 * Part)) {
 			Assert.IsTrue(Host.Pump(delegate { return transfer.Receiver != null && downloads.GetNode(transfer.Receiver) != null; }));
-			Menu("OnDownloadRemove", downloads.GetNode(transfer.Receiver));
+			Menu(downloads, "OnRemove", downloads.GetNode(transfer.Receiver));
 			Assert.IsTrue(Host.Pump(delegate { return transfer.DownloadAborted && transfer.UploadAborted; }));
 			Host.Pump(delegate { return false; }, 0.5);
 			Assert.IsNull(downloads.GetNode(transfer.Receiver));
 		}
 		using (Transfer transfer = Transfer.Request("/remove-up.bin", 200 * Part)) {
 			Assert.IsTrue(Host.Pump(delegate { return transfer.Sender != null && uploads.GetNode(transfer.Sender) != null; }));
-			Menu("OnUploadRemove", uploads.GetNode(transfer.Sender));
+			Menu(uploads, "OnRemove", uploads.GetNode(transfer.Sender));
 			Assert.IsTrue(Host.Pump(delegate { return transfer.DownloadAborted && uploads.GetNode(transfer.Sender) == null; }));
 		}
 	}
@@ -59,10 +61,10 @@ public class TransfersPaneTest
 		using (Transfer transfer = Transfer.Request("/resume.bin", 100 * Part)) {
 			Assert.IsTrue(Host.Pump(delegate { return transfer.Parts > 20 && downloads.GetNode(transfer.Receiver) != null; }));
 			TransferNode node = downloads.GetNode(transfer.Receiver);
-			Menu("OnDownloadPause", node);
+			Menu(downloads, "OnPause", node);
 			Assert.IsTrue(Host.Pump(delegate { return node.Status == TransferNode.STATUS_ABORTED; }));
 			FileSender paused = transfer.Sender;
-			Menu("OnDownloadResume", node);
+			Menu(downloads, "OnResume", node);
 			Assert.IsTrue(Host.Pump(delegate { return transfer.Finished; }));
 			Assert.AreNotEqual(paused, transfer.Sender);
 			Assert.LessOrEqual(transfer.Sender.SendedSize, 80 * Part);
@@ -102,7 +104,7 @@ public class TransfersPaneTest
 		IncompleteFileInfo gone = new IncompleteFileInfo();
 		gone.SHA1Sum = "nobody";
 		gone.Length = 1;
-		Menu("OnDownloadRemove", downloads.GetNode(gone));
+		Menu(downloads, "OnRemove", downloads.GetNode(gone));
 		Assert.IsTrue(Host.Pump(delegate { return downloads.GetNode(gone) == null; }));
 
 		Assert.IsTrue(Host.Pump(delegate { return File.ReadAllBytes(saved)[Part] == data[Part]; }));

@@ -19,12 +19,14 @@ namespace HybridShare.Plugins.PartialDownloads
 	
 		internal uint timeout;
 		
-		public TransfersViewer()
+		public TransfersViewer() : base(new NodeStore(typeof(TransferNode)))
 		{
 			this.incompleteTreeNode = Hashtable.Synchronized(new Hashtable());
 			this.treeNode = Hashtable.Synchronized(new Hashtable());
 		
-			this.store = new NodeStore(typeof(TransferNode));
+			// The store comes through the base constructor: NodeSelection reads it from there, and
+			// gtk-sharp 2.12's NodeStore setter doesn't keep it.
+			this.store = base.NodeStore;
 			
 			this.HeadersVisible = true;
 			this.Reorderable = true;
