@@ -13,7 +13,7 @@ namespace HybridShare.Protocol
 {
 	public abstract class FileInfo
 	{
-		public const int PartSize = 5120;
+		internal const int PartSize = 5120;
 		internal const int STARTED = 0, PART = 1, FINISHED = 2, ABORTED = 3;
 		private static int lastId = 0;
 
