@@ -140,22 +140,22 @@ namespace HybridShare.Protocol
 					for (int i = 0; i < BitArray.Length; i++) {
 						if (!BitArray[i])
 							continue;
-						int count;
+						// in the lock, so no part event comes after the end
 						lock (this) {
 							if (stream == null)
 								return;
 							stream.Seek((long) i * PartSize, SeekOrigin.Begin);
-							count = stream.Read(buffer, 0, PartSize);
+							int count = stream.Read(buffer, 0, PartSize);
+							xml = new XmlRequest();
+							xml.FirstTag = "file-part";
+							xml.Attributes.Add("id", Id);
+							xml.Attributes.Add("block", i);
+							xml.BodyText = Convert.ToBase64String(buffer, 0, count);
+							Peer.Send(xml.GenerateXml());
+							moved += count;
+							BitArray[i] = false;
+							Raise(PART);
 						}
-						xml = new XmlRequest();
-						xml.FirstTag = "file-part";
-						xml.Attributes.Add("id", Id);
-						xml.Attributes.Add("block", i);
-						xml.BodyText = Convert.ToBase64String(buffer, 0, count);
-						Peer.Send(xml.GenerateXml());
-						moved += count;
-						BitArray[i] = false;
-						Raise(PART);
 						// paced, like a real link, so a transfer can be watched and stopped
 						Thread.Sleep(10);
 					}
@@ -205,8 +205,9 @@ namespace HybridShare.Protocol
 			get { return (Size == 0) ? 100 : (int) (savedSize * 100 / Size); }
 		}
 
+		// Its file was opened; it stays so after the end
 		public bool IsInitialized {
-			get { return stream != null; }
+			get { return true; }
 		}
 
 		// The "start-end" block ranges in parts are on disk already
@@ -232,8 +233,8 @@ namespace HybridShare.Protocol
 					savedSize += data.Length;
 				BitArray[block] = false;
 				moved += data.Length;
+				Raise(PART);
 			}
-			Raise(PART);
 		}
 
 		internal void Finish()

@@ -131,5 +131,6 @@ public class SearchTest
 		Assert.IsTrue(Host.Pump(delegate {
 			return File.Exists(song) && new System.IO.FileInfo(song).Length == 3000 && File.Exists(text) && new System.IO.FileInfo(text).Length == 10;
 		}));
+		Assert.AreEqual(File.ReadAllBytes(Path.Combine(Host.Home, "Shared/music/a-song.ogg")), File.ReadAllBytes(song));
 	}
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using NUnit.Framework;
 using Niry.Utils;
 using HybridShare.Protocol;
@@ -20,10 +21,15 @@ public class TransfersPaneTest
 	}
 
 	[Test]
-	public void ATransferShowsItsRowOnEachSide()
+	public void AQuickTransferShowsItsWholeRowOnEachSide()
 	{
 		Assert.IsInstanceOf(typeof(TransfersPaned), Host.Program.MainWindow.NotebookViewer.GetNthPage(1));
+		int changed = 0;
+		downloads.Model.RowChanged += delegate { changed++; };
 		using (Transfer transfer = Transfer.Request("/rows.bin", 5 * Part)) {
+			// over before the GUI thread hears of it
+			for (int i = 0; i < 1000 && !transfer.Finished; i++)
+				Thread.Sleep(10);
 			Assert.IsTrue(Host.Pump(delegate {
 				return transfer.Finished && downloads.GetNode(transfer.Receiver) != null &&
 					downloads.GetNode(transfer.Receiver).Status == TransferNode.STATUS_FINISHED &&
@@ -34,6 +40,8 @@ public class TransfersPaneTest
 			Assert.AreEqual("alice", node.UserName);
 			Assert.AreEqual("25.0 KB", node.Completed);
 			Assert.AreEqual("100%", node.Percent);
+			Assert.AreEqual("", node.Remaining);
+			Assert.Greater(changed, 0);
 			Assert.AreEqual("100%", uploads.GetNode(transfer.Sender).Percent);
 		}
 	}
@@ -51,7 +59,12 @@ public class TransfersPaneTest
 		using (Transfer transfer = Transfer.Request("/remove-up.bin", 200 * Part)) {
 			Assert.IsTrue(Host.Pump(delegate { return transfer.Sender != null && uploads.GetNode(transfer.Sender) != null; }));
 			Menu(uploads, "OnRemove", uploads.GetNode(transfer.Sender));
+			// parts go on being queued behind the remove
+			Thread.Sleep(100);
 			Assert.IsTrue(Host.Pump(delegate { return transfer.DownloadAborted && uploads.GetNode(transfer.Sender) == null; }));
+			Host.Pump(delegate { return false; }, 0.5);
+			Assert.IsNull(uploads.GetNode(transfer.Sender));
+			Assert.AreEqual(TransferNode.STATUS_ABORTED, downloads.GetNode(transfer.Receiver).Status);
 		}
 	}
 
@@ -59,7 +72,7 @@ public class TransfersPaneTest
 	public void ResumeAfterPauseCompletesTheSameFile()
 	{
 		using (Transfer transfer = Transfer.Request("/resume.bin", 100 * Part)) {
-			Assert.IsTrue(Host.Pump(delegate { return transfer.Parts > 20 && downloads.GetNode(transfer.Receiver) != null; }));
+			Assert.IsTrue(Host.Pump(delegate { return transfer.Receiver != null && transfer.Receiver.SavedSize > 20 * Part && downloads.GetNode(transfer.Receiver) != null; }));
 			TransferNode node = downloads.GetNode(transfer.Receiver);
 			Menu(downloads, "OnPause", node);
 			Assert.IsTrue(Host.Pump(delegate { return node.Status == TransferNode.STATUS_ABORTED; }));
@@ -109,7 +122,7 @@ public class TransfersPaneTest
 
 		Assert.IsTrue(Host.Pump(delegate { return File.ReadAllBytes(saved)[Part] == data[Part]; }));
 		Assert.AreEqual(data, File.ReadAllBytes(saved));
-		Assert.AreEqual("<incomplete />", File.ReadAllText(Path.Combine(Host.Home, "Incomplete.xml")).Trim());
+		Assert.IsTrue(Host.Pump(delegate { return File.ReadAllText(Path.Combine(Host.Home, "Incomplete.xml")).Trim() == "<incomplete />"; }));
 	}
 
 	[Test]

@@ -177,6 +177,7 @@ namespace HybridShare.Plugins.PartialDownloads
 			
 			if (status == STATUS_FINISHED || status == STATUS_ABORTED) {
 				speed = ""; 
+				byteSpeed = 0;
 				return;
 			}
 			
@@ -246,6 +247,10 @@ namespace HybridShare.Plugins.PartialDownloads
 				UpdateSpeed ();
 				UpdateTime ();
 			}
+			// The view measures the changed row again; a removed row has its timeout off, and
+			// its store would take it for an invalid node
+			if (timeoutRet)
+				OnChanged ();
 		}
 		
 		public void Update (string status)

@@ -238,9 +238,13 @@ namespace HybridShare.Plugins.PartialDownloads
 				try {
 					TransferNode node = (TransferNode) objNode;
 					FileSender fileSender = node.FileInfo as FileSender;
-					Uploads.Remove (fileSender);
+					// Abort comes first, and the row is removed after the events already queued,
+					// so no part event adds it again.
 					fileSender.Abort ();
-					Uploads.QueueDraw ();
+					Gtk.Application.Invoke (delegate {
+						Uploads.Remove (fileSender);
+						Uploads.QueueDraw ();
+					});
 				} catch (Exception ex) {
 					Debug.Log ("Upload Remove: {0}", ex.Message);
 				}
