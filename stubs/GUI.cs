@@ -311,7 +311,7 @@ namespace HybridShare.GUI
 		{
 			FileChooserDialog dialog = new FileChooserDialog("Send File to " + userInfo.Name, null,
 				FileChooserAction.Open, Stock.Cancel, ResponseType.Cancel, Stock.Open, ResponseType.Ok);
-			if (dialog.Run() == (int) ResponseType.Ok && dialog.Filename != null)
+			if (dialog.Run() == (int) ResponseType.Ok && File.Exists(dialog.Filename))
 				Cmd.SendFile(userInfo.Peer, dialog.Filename);
 			dialog.Destroy();
 		}

@@ -70,6 +70,27 @@ public class AccountsTest
 	}
 
 	[Test]
+	public void AddWithNoUserNameSavesNothing()
+	{
+		AccountsDialog accounts = new AccountsDialog();
+		// the Account dialog that Add opens is answered OK with its fields empty
+		bool answered = false;
+		GLib.Timeout.Add(100, delegate {
+			foreach (Gtk.Window window in Gtk.Window.ListToplevels())
+				if (window.Title == "Account" && window.Visible) {
+					((Dialog) window).Respond(ResponseType.Ok);
+					answered = true;
+				}
+			return !answered;
+		});
+		((Button) Host.Field(accounts, "buttonAdd")).Click();
+		Assert.IsTrue(Host.Pump(delegate { return answered; }));
+		Host.Pump(delegate { return false; }, 0.5);
+		accounts.Destroy();
+		Assert.AreEqual(1, XmlAccounts.Read().Length);
+	}
+
+	[Test]
 	public void EachChangeInTheAccountsDialogIsWrittenBack()
 	{
 		AccountsStore store = new AccountsStore();
@@ -82,6 +103,12 @@ public class AccountsTest
 		Assert.AreEqual(2, accounts.Length);
 		Assert.IsFalse(accounts[0].IsDefault);
 		Assert.IsTrue(accounts[1].IsDefault);
+		// the Edit button's dialog keeps the account default
+		AccountEdit edit = new AccountEdit();
+		edit.Account = store.GetAccountInfo(new TreePath("1"));
+		store.Edit(new TreePath("1"), edit.Account);
+		edit.Destroy();
+		Assert.IsTrue(XmlAccounts.Read()[1].IsDefault);
 
 		store.UnSetDefault();
 		Assert.IsNull(XmlAccounts.GetDefault());

@@ -115,6 +115,8 @@ public class SearchTest
 
 		Host.Asker.Send("<search-result id='" + tab.Id + "' path='/x.txt' isDir='maybe'/>");
 		Host.Asker.Send("<search-result id='" + tab.Id + "' isDir='False'/>");
+		Host.Asker.Send("<search-result id='" + tab.Id + "' path=' ' isDir='False'/>");
+		Host.Asker.Send("<search-result id='" + tab.Id + "' path=' ' isDir='True'/>");
 		Host.Owner.Send("<search-result id='" + tab.Id + "' path='/y.txt' isDir='False'/>");
 		Assert.IsTrue(Host.Pump(delegate { return Names(tab).Length == 2; }));
 		Assert.AreEqual("y.txt", Names(tab)[1]);

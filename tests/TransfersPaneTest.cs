@@ -99,6 +99,23 @@ public class TransfersPaneTest
 	}
 
 	[Test]
+	public void TheRowMenuWithNoRowSelectedRaisesNothing()
+	{
+		int raised = 0;
+		Niry.ObjectEventHandler count = delegate { raised++; };
+		downloads.RemoveMenu += count;
+		downloads.PauseMenu += count;
+		downloads.ResumeMenu += count;
+		downloads.NodeSelection.UnselectAll();
+		foreach (string item in new string[] { "OnRemove", "OnPause", "OnResume" })
+			Host.Call(downloads, item, null, null);
+		downloads.RemoveMenu -= count;
+		downloads.PauseMenu -= count;
+		downloads.ResumeMenu -= count;
+		Assert.AreEqual(0, raised);
+	}
+
+	[Test]
 	public void UnfinishedDownloadsAreListedAtStartAndAskedFor()
 	{
 		// 12000 bytes: blocks 0 and 2 (1760 bytes) on disk, block 1 missing

@@ -11,6 +11,7 @@ namespace HybridShare.Plugins.AccountManager
 		[Widget] private Gtk.CheckButton checkSecureAuth;
 		[Widget] private Gtk.Entry entryUsername;
 		[Widget] private Gtk.Entry entryPassword;
+		private bool isDefault;
 		
 		public AccountEdit() : base ("dialog", new XML((Assembly) null, "AccountEdit.glade", "dialog", null))
 		{
@@ -54,7 +55,7 @@ namespace HybridShare.Plugins.AccountManager
 				account.Name = Username;
 				account.Password = Password;
 				account.HasAuth = SecureAuthentication;
-				account.IsDefault = false;
+				account.IsDefault = isDefault;
 				
 				return account;
 			}
@@ -64,6 +65,7 @@ namespace HybridShare.Plugins.AccountManager
 				Username = account.Name;
 				Password = account.Password;
 				SecureAuthentication = account.HasAuth;
+				isDefault = account.IsDefault;
 			}
 		}
 	}

@@ -93,12 +93,12 @@ namespace HybridShare.Plugins.AccountManager
 			SetValue(iter, COL_ACCOUNT_INFO, info);
 		}
 
-		public AccountInfo GetName(TreePath path)
+		public string GetName(TreePath path)
 		{
 			TreeIter iter;
 			GetIter(out iter, path);
 			
-			return (AccountInfo) GetValue(iter, COL_NAME);
+			return (string) GetValue(iter, COL_NAME);
 		}
 		
 		public void SetName(TreeIter iter, string name)
@@ -106,12 +106,12 @@ namespace HybridShare.Plugins.AccountManager
 			SetValue(iter, COL_NAME, name);
 		}
 		
-		public AccountInfo GetPixbuf(TreePath path)
+		public Gdk.Pixbuf GetPixbuf(TreePath path)
 		{
 			TreeIter iter;
 			GetIter(out iter, path);
 			
-			return (AccountInfo) GetValue(iter, COL_PIXBUF);
+			return (Gdk.Pixbuf) GetValue(iter, COL_PIXBUF);
 		}
 		
 		public void SetPixbuf(TreeIter iter, Gdk.Pixbuf pixbuf)

@@ -256,10 +256,8 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		private void OnRemove(object sender, EventArgs args)
 		{
-			Gtk.Application.Invoke(delegate {
-				if (this.NodeSelection.SelectedNode == null)
-					return;
-			});
+			if (this.NodeSelection.SelectedNode == null)
+				return;
 			
 			if (RemoveMenu != null)
 				RemoveMenu(this, this.NodeSelection.SelectedNode);
@@ -267,10 +265,8 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		private void OnPause(object sender, EventArgs args)
 		{
-			Gtk.Application.Invoke(delegate {
-				if (this.NodeSelection.SelectedNode == null)
-					return;
-			});
+			if (this.NodeSelection.SelectedNode == null)
+				return;
 			
 			if (this.PauseMenu != null)
 				this.PauseMenu(this, this.NodeSelection.SelectedNode);
@@ -278,10 +274,8 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		private void OnResume(object sender, EventArgs args)
 		{
-			Gtk.Application.Invoke(delegate {
-				if (this.NodeSelection.SelectedNode == null)
-					return;
-			});
+			if (this.NodeSelection.SelectedNode == null)
+				return;
 			
 			if (ResumeMenu != null)
 				ResumeMenu(this, this.NodeSelection.SelectedNode);

@@ -39,8 +39,14 @@ namespace HybridShare.Plugins.Search
 		public void AddFile (UserInfo userInfo, string path)
 		{
 			// FileInfo only splits name and extension from the remote path string. Its constructor
-			// throws on characters that are invalid in a local path.
-			System.IO.FileInfo fileInfo = new System.IO.FileInfo (path);
+			// throws on a path that isn't a legal local path (blank, or with invalid characters),
+			// and such a result is dropped.
+			System.IO.FileInfo fileInfo;
+			try {
+				fileInfo = new System.IO.FileInfo (path);
+			} catch (ArgumentException) {
+				return;
+			}
 			string typeName = GetIconTypeName (fileInfo);
 			Gdk.Pixbuf pixbuf = StockIcons.GetFileIconPixbuf (typeName);
 
@@ -51,7 +57,12 @@ namespace HybridShare.Plugins.Search
 
 		public void AddDirectory (UserInfo userInfo, string path)
 		{
-			System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo (path);
+			System.IO.DirectoryInfo dirInfo;
+			try {
+				dirInfo = new System.IO.DirectoryInfo (path);
+			} catch (ArgumentException) {
+				return;
+			}
 			Gdk.Pixbuf pixbuf = StockIcons.GetPixbuf ("Directory");
 
 			TreeIter iter = AppendValues (path, dirInfo.Name, pixbuf, userInfo, true);

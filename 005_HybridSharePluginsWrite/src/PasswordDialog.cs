@@ -16,7 +16,7 @@ namespace HybridShare.Plugins.Write
 		{
 			this.image.Pixbuf = StockIcons.GetPixbuf("Disk", 48);
 			this.labelTitle.Markup = "<span size='x-large'><b>" +
-				userInfo.GetName() + "'s Write Password</b></span>";
+				GLib.Markup.EscapeText(userInfo.GetName()) + "'s Write Password</b></span>";
 		}
 		
 		public string Password {
