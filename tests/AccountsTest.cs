@@ -85,7 +85,6 @@ public class AccountsTest
 		});
 		((Button) Host.Field(accounts, "buttonAdd")).Click();
 		Assert.IsTrue(Host.Pump(delegate { return answered; }));
-		Host.Pump(delegate { return false; }, 0.5);
 		accounts.Destroy();
 		Assert.AreEqual(1, XmlAccounts.Read().Length);
 	}
