@@ -6,7 +6,7 @@ PLUGINS = bin/Plugins/HybridShare.Plugins.AccountManager.dll bin/Plugins/HybridS
 
 all: bin/Startup.exe bin/HybridShare.exe $(PLUGINS) bin/Mono/bin/mono.exe
 
-bin/Startup.exe: $(wildcard 002_HybridShare/src/*.cs)
+bin/Startup.exe: $(wildcard HybridShare/src/*.cs)
 	@mkdir -p bin
 	$(MCS) -r:System.Windows.Forms -out:$@ $^
 
@@ -21,10 +21,10 @@ bin/Plugins/HybridShare.Plugins.$(1).dll: bin/HybridShare.exe $(wildcard $(2)/sr
 	$(MCS) $(PKGS) -target:library -r:bin/HybridShare.exe -out:$$@ $(wildcard $(2)/src/*.cs) \
 		$(foreach f,$(wildcard $(2)/data/*),-resource:$(f),$(notdir $(f)))
 endef
-$(eval $(call plugin,AccountManager,001_HybridSharePluginsAccountManager))
-$(eval $(call plugin,PartialDownloads,003_HybridSharePluginsPartialDownloa))
-$(eval $(call plugin,Search,004_HybridSharePluginsSearch))
-$(eval $(call plugin,Write,005_HybridSharePluginsWrite))
+$(eval $(call plugin,AccountManager,HybridShare.Plugins.AccountManager))
+$(eval $(call plugin,PartialDownloads,HybridShare.Plugins.PartialDownloads))
+$(eval $(call plugin,Search,HybridShare.Plugins.Search))
+$(eval $(call plugin,Write,HybridShare.Plugins.Write))
 
 # Debian's mono where the Windows package bundles Mono
 bin/Mono/bin/mono.exe:
