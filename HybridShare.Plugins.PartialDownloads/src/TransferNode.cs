@@ -88,12 +88,12 @@ namespace HybridShare.Plugins.PartialDownloads
 			this.fileName = file;
 			this.userName = "";
 			this.size = FileUtils.GetSizeString (fileInfo.Length);
-			long cmp = 0;
-			progress = GenerateBitArray (fileInfo.Parts, fileInfo.Length, out cmp);
-			this.completed = FileUtils.GetSizeString (cmp);
+			long completedSize = 0;
+			progress = GenerateBitArray (fileInfo.Parts, fileInfo.Length, out completedSize);
+			this.completed = FileUtils.GetSizeString (completedSize);
 			this.speed = "";
 			// Percent of bytes still missing is subtracted out, e.g. 5120 left of 20480 gives 75%.
-			this.percent = ((int)((float)cmp / (float)fileInfo.Length * 100)).ToString () + '%';
+			this.percent = ((int)((float)completedSize / fileInfo.Length * 100)).ToString () + '%';
 			this.status = "";
 			this.remaining = "";
 			this.fileInfo = fileInfo;
@@ -104,59 +104,59 @@ namespace HybridShare.Plugins.PartialDownloads
 			timeout = Timeout.Add (120000, new TimeoutHandler (RequestIncompletePart));
 		}
 		
-		[TreeNodeValue (Column=0)]
+		[TreeNodeValue (Column=COL_PIXBUF)]
 		public Pixbuf Pixbuf {
 			get { return pixbuf; }
 		}
 		
-		[TreeNodeValue (Column=1)]
+		[TreeNodeValue (Column=COL_FILE_NAME)]
 		public string FileName {
 			get { 
 				return fileName;
 			}
 		}
 		
-		[TreeNodeValue (Column=2)]
+		[TreeNodeValue (Column=COL_USER_NAME)]
 		public string UserName {
 			get { return userName; }
 		}
 		
-		[TreeNodeValue (Column=3)]
+		[TreeNodeValue (Column=COL_SIZE)]
 		public string Size {
 			get { return size; }
 		}
 		
-		[TreeNodeValue (Column=4)]
+		[TreeNodeValue (Column=COL_COMPLETED)]
 		public string Completed {
 			get { return completed; }
 		}
 		
-		[TreeNodeValue (Column=5)]
+		[TreeNodeValue (Column=COL_SPEED)]
 		public string Speed {
 			get { return speed; }
 		}
 		
-		[TreeNodeValue (Column=6)]
+		[TreeNodeValue (Column=COL_PROGRESS)]
 		public BitArray Progress {
 			get { return progress; }
 		}
 		
-		[TreeNodeValue (Column=7)]
+		[TreeNodeValue (Column=COL_PERCENT)]
 		public string Percent {
 			get { return percent; }
 		}
 		
-		[TreeNodeValue (Column=8)]
+		[TreeNodeValue (Column=COL_STATUS)]
 		public string Status {
 			get { return status; }
 		}
 		
-		[TreeNodeValue (Column=9)]
+		[TreeNodeValue (Column=COL_REMAINING)]
 		public string Remaining {
 			get { return remaining; }
 		}
 		
-		[TreeNodeValue (Column=10)]
+		[TreeNodeValue (Column=COL_FILE_INFO)]
 		public object FileInfo {
 			get { return fileInfo; }
 		}
@@ -228,10 +228,10 @@ namespace HybridShare.Plugins.PartialDownloads
 			} else if (type == typeof(FileReceiver)) {
 				FileReceiver receiver = fileInfo as FileReceiver;
 				// Fix in percent with negative sign
-				int temp = receiver.ReceivedPercent;
-				if (temp < 0) 
-					temp = 0;
-				percent = temp.ToString () + '%';
+				int receivedPercent = receiver.ReceivedPercent;
+				if (receivedPercent < 0) 
+					receivedPercent = 0;
+				percent = receivedPercent.ToString () + '%';
 				completed = FileUtils.GetSizeString (receiver.SavedSize);
 			}
 			progress = fileInfo.BitArray;

@@ -77,10 +77,9 @@ namespace HybridShare.Plugins.PartialDownloads
 		/// </summary>
 		static void OnDownloadRemove (object sender, object obj)
 		{
-			object objNode = obj;
 			Dispatch.Run (delegate {
 				try {
-					TransferNode node = (TransferNode) objNode;
+					TransferNode node = (TransferNode) obj;
 					Type type = node.FileInfo.GetType ();
 					// Exact type comparison, so a subclass of FileReceiver or IncompleteFileInfo
 					// matches neither branch and only triggers a redraw.
@@ -115,10 +114,9 @@ namespace HybridShare.Plugins.PartialDownloads
 		/// </summary>
 		static void OnDownloadResume (object sender, object obj)
 		{			
-			object objNode = obj;
 			Dispatch.Run (delegate {
 				try {
-					TransferNode node = (TransferNode) objNode;
+					TransferNode node = (TransferNode) obj;
 					Type type = node.FileInfo.GetType ();
 					if (type == typeof(FileReceiver)) {
 						FileReceiver receiver = node.FileInfo as FileReceiver;
@@ -145,10 +143,9 @@ namespace HybridShare.Plugins.PartialDownloads
 		/// </summary>
 		static void OnDownloadPause (object sender, object obj)
 		{
-			object objNode = obj;
              Dispatch.Run (delegate {
                  try {
-                     TransferNode node = (TransferNode) objNode;
+                     TransferNode node = (TransferNode) obj;
                      Type type = node.FileInfo.GetType ();
                      if (type == typeof(FileReceiver)) {
                          FileReceiver receiver = node.FileInfo as FileReceiver;
@@ -233,10 +230,9 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		static void OnUploadRemove (object sender, object obj)
 		{
-			object objNode = obj;
 			Gtk.Application.Invoke (delegate {
 				try {
-					TransferNode node = (TransferNode) objNode;
+					TransferNode node = (TransferNode) obj;
 					FileSender fileSender = node.FileInfo as FileSender;
 					// Abort comes first, and the row is removed after the events already queued,
 					// so no part event adds it again.

@@ -21,8 +21,8 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		public TransfersViewer() : base(new NodeStore(typeof(TransferNode)))
 		{
-			this.incompleteTreeNode = Hashtable.Synchronized(new Hashtable());
-			this.treeNode = Hashtable.Synchronized(new Hashtable());
+			this.incompleteNodes = Hashtable.Synchronized(new Hashtable());
+			this.nodes = Hashtable.Synchronized(new Hashtable());
 		
 			// The store comes through the base constructor: NodeSelection reads it from there, and
 			// gtk-sharp 2.12's NodeStore setter doesn't keep it.
@@ -37,21 +37,21 @@ namespace HybridShare.Plugins.PartialDownloads
 			this.popupMenu.AddImageItem(Stock.Remove, new EventHandler(this.OnRemove));
 
 			Gtk.TreeViewColumn col;
-			col = this.AppendColumn("", new CellRendererPixbuf(), "pixbuf", 0);
+			col = this.AppendColumn("", new CellRendererPixbuf(), "pixbuf", TransferNode.COL_PIXBUF);
 		
-			col = this.AppendColumn("File Name", new CellRendererText(), "text", 1);
+			col = this.AppendColumn("File Name", new CellRendererText(), "text", TransferNode.COL_FILE_NAME);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("User", new CellRendererText(), "text", 2);
+			col = this.AppendColumn("User", new CellRendererText(), "text", TransferNode.COL_USER_NAME);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("Size", new CellRendererText(), "text", 3);
+			col = this.AppendColumn("Size", new CellRendererText(), "text", TransferNode.COL_SIZE);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("Completed", new CellRendererText(), "text", 4);
+			col = this.AppendColumn("Completed", new CellRendererText(), "text", TransferNode.COL_COMPLETED);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("Speed", new CellRendererText(), "text", 5);
+			col = this.AppendColumn("Speed", new CellRendererText(), "text", TransferNode.COL_SPEED);
 			col.Resizable = true;
 			
 			// This column has no model index; its cell is filled per row by BitArrayData from the
@@ -59,13 +59,13 @@ namespace HybridShare.Plugins.PartialDownloads
 			col = this.AppendColumn("Progress", new CellRendererBitArray(), new NodeCellDataFunc(this.BitArrayData));
 			col.Resizable = true;
 			
-			col = this.AppendColumn("%", new CellRendererText(), "text", 7);
+			col = this.AppendColumn("%", new CellRendererText(), "text", TransferNode.COL_PERCENT);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("Status", new CellRendererText(), "text", 8);
+			col = this.AppendColumn("Status", new CellRendererText(), "text", TransferNode.COL_STATUS);
 			col.Resizable = true;
 			
-			col = this.AppendColumn("Time Remaining", new CellRendererText(), "text", 9);
+			col = this.AppendColumn("Time Remaining", new CellRendererText(), "text", TransferNode.COL_REMAINING);
 			col.Resizable = true;
 			
 			this.timeoutRet = true;
@@ -78,7 +78,7 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		public void Add(FileInfo fileInfo)
 		{
-			lock (this.treeNode) {
+			lock (this.nodes) {
 				// Exact type check: a subclass of FileReceiver skips the initialization test and
 				// the incomplete-entry handover.
 				if (fileInfo.GetType() == typeof(FileReceiver)) {
@@ -93,10 +93,10 @@ namespace HybridShare.Plugins.PartialDownloads
 				
 				// Duplicate adds for the same key are ignored, so the first node and its status
 				// stay in place.
-				if (!this.treeNode.ContainsKey(fileInfo)) {
+				if (!this.nodes.ContainsKey(fileInfo)) {
 					TransferNode fileNode = new TransferNode(fileInfo);
 					
-					this.treeNode.Add(fileInfo, fileNode);
+					this.nodes.Add(fileInfo, fileNode);
 					this.store.AddNode(fileNode);
 				}
 			}
@@ -104,7 +104,7 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		public void Add(FileInfo fileInfo, string status)
 		{
-			lock (this.treeNode) {
+			lock (this.nodes) {
 				if (fileInfo.GetType() == typeof(FileReceiver)) {
 					if (!((FileReceiver)fileInfo).IsInitialized)
 						return;
@@ -112,10 +112,10 @@ namespace HybridShare.Plugins.PartialDownloads
 					this.RemoveIncomplete((FileReceiver)fileInfo);
 				}
 				
-				if (!this.treeNode.ContainsKey(fileInfo)) {
+				if (!this.nodes.ContainsKey(fileInfo)) {
 					TransferNode fileNode = new TransferNode(fileInfo, status);
 					
-					this.treeNode.Add(fileInfo, fileNode);
+					this.nodes.Add(fileInfo, fileNode);
 					this.store.AddNode(fileNode);
 				}
 			}
@@ -123,28 +123,28 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		public void Add(IncompleteFileInfo fileInfo)
 		{
-			lock (this.incompleteTreeNode) {
-				if (!this.incompleteTreeNode.ContainsKey(fileInfo)) {
+			lock (this.incompleteNodes) {
+				if (!this.incompleteNodes.ContainsKey(fileInfo)) {
 					TransferNode incompleteNode = new TransferNode(fileInfo);
 					this.store.AddNode(incompleteNode);
 
-					this.incompleteTreeNode.Add(fileInfo, incompleteNode);
+					this.incompleteNodes.Add(fileInfo, incompleteNode);
 				}
 			}	
 		}
 		
 		public TransferNode GetNode(FileInfo fileInfo)
 		{		
-			if (this.treeNode.ContainsKey(fileInfo))
-				return (TransferNode)this.treeNode[fileInfo];
+			if (this.nodes.ContainsKey(fileInfo))
+				return (TransferNode)this.nodes[fileInfo];
 																	
 			return null;			
 		}
 		
 		public TransferNode GetNode(IncompleteFileInfo fileInfo)
 		{
-			if (this.incompleteTreeNode.ContainsKey(fileInfo))
-				return (TransferNode)this.incompleteTreeNode[fileInfo];
+			if (this.incompleteNodes.ContainsKey(fileInfo))
+				return (TransferNode)this.incompleteNodes[fileInfo];
 				
 			return null;
 		}
@@ -160,7 +160,7 @@ namespace HybridShare.Plugins.PartialDownloads
 			}
 					
 			// The key is removed even when no node was found, so a missing entry is a no-op.
-			this.treeNode.Remove(fileInfo);
+			this.nodes.Remove(fileInfo);
 		}
 		
 		public void Remove(IncompleteFileInfo fileInfo)
@@ -172,7 +172,7 @@ namespace HybridShare.Plugins.PartialDownloads
 				this.store.RemoveNode(node);
 			}
 			
-			this.incompleteTreeNode.Remove(fileInfo);
+			this.incompleteNodes.Remove(fileInfo);
 		}
 		
 		public void AddMenuPause()
@@ -209,14 +209,12 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		private void BitArrayData(TreeViewColumn tree_column, CellRenderer cell, ITreeNode node)
 		{
-			BitArray pi = ((TransferNode)node).Progress;
-			
-			((CellRendererBitArray)cell).BitArray = pi;
+			((CellRendererBitArray)cell).BitArray = ((TransferNode)node).Progress;
 		}
 		
 		private void RemoveIncomplete(FileReceiver fileRecv)
 		{
-			if (this.incompleteTreeNode.Keys == null)
+			if (this.incompleteNodes.Keys == null)
 				return;
 
 			IncompleteFileInfo src = IncompleteFileInfo.GetFileInfo(fileRecv);
@@ -225,7 +223,7 @@ namespace HybridShare.Plugins.PartialDownloads
 			
 			// Matching uses Equals rather than a hash lookup, so a key is found even when its hash
 			// differs from the freshly built src.
-			foreach (IncompleteFileInfo tmpInfo in this.incompleteTreeNode.Keys) {
+			foreach (IncompleteFileInfo tmpInfo in this.incompleteNodes.Keys) {
 				if (tmpInfo.Equals(src)) {
 					info = tmpInfo;
 					break;
@@ -298,17 +296,15 @@ namespace HybridShare.Plugins.PartialDownloads
 		
 		private void RemoveFinished()
 		{
-			// Entries are copied to an array first because Remove deletes from treeNode, and
+			// Entries are copied to an array first because Remove deletes from nodes, and
 			// removing from a Hashtable while enumerating it throws.
-			DictionaryEntry[] dic = new DictionaryEntry[this.treeNode.Count];
-			this.treeNode.CopyTo(dic, 0);
+			DictionaryEntry[] dic = new DictionaryEntry[this.nodes.Count];
+			this.nodes.CopyTo(dic, 0);
 			
 			foreach (DictionaryEntry entry in dic) {
 				TransferNode node = entry.Value as TransferNode;
 				
-				// Status is compared by exact text, so only nodes whose status is the string
-				// "Finished" are removed here.
-				if (node.Status == "Finished")
+				if (node.Status == TransferNode.STATUS_FINISHED)
 					this.Remove((FileInfo)entry.Key);
 			}
 		}
@@ -318,9 +314,9 @@ namespace HybridShare.Plugins.PartialDownloads
 		public event ObjectEventHandler ResumeMenu;
 		public event ObjectEventHandler PauseMenu;
 		
-		private Hashtable incompleteTreeNode;
+		private Hashtable incompleteNodes;
 		
-		private Hashtable treeNode;
+		private Hashtable nodes;
 		
 		private PopupMenu popupMenu;
 		
