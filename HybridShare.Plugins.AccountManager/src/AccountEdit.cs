@@ -1,4 +1,3 @@
-using System.Reflection;
 using Glade;
 using Niry.Utils;
 using HybridShare.GUI.Base;
@@ -13,7 +12,7 @@ namespace HybridShare.Plugins.AccountManager
 		[Widget] private Gtk.Entry entryPassword;
 		private bool isDefault;
 		
-		public AccountEdit() : base ("dialog", new XML((Assembly) null, "AccountEdit.glade", "dialog", null))
+		public AccountEdit() : base ("dialog", new XML(null, "AccountEdit.glade", "dialog", null))
 		{
 			// set the lock image
 			checkSecureAuth.Image = StockIcons.GetImage("Lock", 22);
@@ -60,12 +59,10 @@ namespace HybridShare.Plugins.AccountManager
 				return account;
 			}
 			set {
-				AccountInfo account = value;
-				
-				Username = account.Name;
-				Password = account.Password;
-				SecureAuthentication = account.HasAuth;
-				isDefault = account.IsDefault;
+				Username = value.Name;
+				Password = value.Password;
+				SecureAuthentication = value.HasAuth;
+				isDefault = value.IsDefault;
 			}
 		}
 	}

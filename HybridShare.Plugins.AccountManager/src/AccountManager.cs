@@ -20,7 +20,7 @@ namespace HybridShare.Plugins.AccountManager
 			pluginInfo = new Info();
 			
 			// add icons
-			Gdk.Pixbuf pixbuf = new Gdk.Pixbuf((System.Reflection.Assembly) null, "Book.png");
+			Gdk.Pixbuf pixbuf = new Gdk.Pixbuf(null, "Book.png");
 			StockIcons.AddToStock("Book", pixbuf);
 			StockIcons.AddToStockImages("Book", pixbuf);
 		}
@@ -63,11 +63,7 @@ namespace HybridShare.Plugins.AccountManager
 			if (info == null)
 				return false;
 			
-			string username = info.Name;
-			string password = info.Password;
-			bool auth = info.HasAuth;
-			
-			return ProgressDialog.CheckLogin(username, password, auth);
+			return ProgressDialog.CheckLogin(info.Name, info.Password, info.HasAuth);
 		}
 		
 		private void OnLoginDialogStarted(object sender)
@@ -134,24 +130,21 @@ namespace HybridShare.Plugins.AccountManager
 		//
 		private ActionEntry[] GetMenuEntries()
 		{
-			ActionEntry[] entries = new ActionEntry[]{
-				new ActionEntry("ViewAccounts", "Book", "Add/Edit Accounts", null, "" +
+			return new ActionEntry[]{
+				new ActionEntry("ViewAccounts", "Book", "Add/Edit Accounts", null,
 				                "View/Add/Edit Accounts", new EventHandler(OnViewAccounts)),
 			};
-			
-			return entries;
 		}
 		
 		private string GetMenuUI()
 		{
-			string ui = "<ui>" +
+			return "<ui>" +
 				"  <menubar name='MenuBar'>" +
 				"    <menu action='FileMenu'>" +
 				"      <menuitem action='ViewAccounts' position='top' />" +
 				"    </menu>" +
 				"  </menubar>" +
 				"</ui>";
-			return ui;
 		}
 	}
 }

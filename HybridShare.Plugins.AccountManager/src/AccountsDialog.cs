@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Gtk;
 using Glade;
 using Niry.Utils;
@@ -19,7 +18,7 @@ namespace HybridShare.Plugins.AccountManager
 		
 		private AccountsViewer	accountsViewer;
 
-		public AccountsDialog() : base("dialog", new XML((Assembly) null, "AccountsDialog.glade", "dialog", null))
+		public AccountsDialog() : base("dialog", new XML(null, "AccountsDialog.glade", "dialog", null))
 		{
 			accountsViewer = new AccountsViewer();
 			hbox.PackStart(accountsViewer, true, true, 2);
@@ -53,17 +52,14 @@ namespace HybridShare.Plugins.AccountManager
 		{
 			Gtk.Application.Invoke(
 				delegate(object obj, EventArgs eArgs) {
-					TreePath selPath;
 					foreach (TreePath path in accountsViewer.SelectedItems)
 					{
-						selPath = path;
-						
 						AccountEdit dialog = new AccountEdit();
-						dialog.Account = accountsViewer.Store.GetAccountInfo(selPath);
+						dialog.Account = accountsViewer.Store.GetAccountInfo(path);
 						
 						ResponseType resp = (ResponseType) dialog.Run();
 						if (resp == ResponseType.Ok && dialog.Username != null)
-							accountsViewer.Store.Edit(selPath, dialog.Account);
+							accountsViewer.Store.Edit(path, dialog.Account);
 						
 						dialog.Destroy();
 					}

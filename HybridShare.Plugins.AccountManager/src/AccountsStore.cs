@@ -147,10 +147,9 @@ namespace HybridShare.Plugins.AccountManager
 			// write all accounts
 			ArrayList accounts = new ArrayList();
 			foreach (object[] obj in this)
-				accounts.Add(obj[0]);
+				accounts.Add(obj[COL_ACCOUNT_INFO]);
 			
-			AccountInfo[] info = (AccountInfo[]) accounts.ToArray(typeof(AccountInfo));
-			XmlAccounts.Write(info);
+			XmlAccounts.Write((AccountInfo[]) accounts.ToArray(typeof(AccountInfo)));
 		}
 		
 		private string GetName(string name)

@@ -48,10 +48,10 @@ namespace HybridShare.Plugins.AccountManager
 		
 		public static AccountInfo[] Read()
 		{
-			ArrayList obj = ReadList();
-			if (obj == null)
+			ArrayList accounts = ReadList();
+			if (accounts == null)
 				return null;
-			return (AccountInfo[]) obj.ToArray(typeof(AccountInfo));
+			return (AccountInfo[]) accounts.ToArray(typeof(AccountInfo));
 		}
 		
 		public static ArrayList ReadList()

@@ -163,12 +163,10 @@ namespace HybridShare.Plugins.Search
 		private void OnInsertNetworkRightMenu (object sender, PopupMenu menu)
 		{
 			GUI.NetworkViewer networkViewer = sender as GUI.NetworkViewer;
-			Gtk.TreePath path;
 
 			// Adds one Search item per selected online user. Group rows and offline users add
 			// nothing.
-			foreach (Gtk.TreePath treePath in networkViewer.SelectedItems) {
-				path = treePath;
+			foreach (Gtk.TreePath path in networkViewer.SelectedItems) {
 				if (networkViewer.Store.IsGroup (path))
 					continue;
 				UserInfo userInfo = networkViewer.Store.GetUserInfo (path);

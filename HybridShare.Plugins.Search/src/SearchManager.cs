@@ -134,11 +134,10 @@ namespace HybridShare.Plugins.Search
 
 		private static void OnSearchFrameRemoved (object o, object page)
 		{
-			object search = page;
 			Gtk.Application.Invoke (delegate {
 				// Pages that are not in searchTabs belong to other tabs and are ignored.
-				if (searchTabs.ContainsValue (search)) {
-					SearchUI frame = search as SearchUI;
+				if (searchTabs.ContainsValue (page)) {
+					SearchUI frame = page as SearchUI;
 					frame.Stop ();
 					searchTabs.Remove (frame.Id);
 				}

@@ -56,21 +56,18 @@ namespace HybridShare.Plugins.Search
 
 		private void OnSaveFile (object obj, object info, string path)
 		{
-			object obj_info = info;
-			string f_path = path;
-
 			Gtk.Application.Invoke (delegate {
-				UserInfo userInfo = obj_info as UserInfo;
+				UserInfo userInfo = info as UserInfo;
 				PeerSocket peer = userInfo.Peer;
 
 				// Drops the first character of the remote path, so "/a/b.ogg" becomes "a/b.ogg".
 				// SearchResult rejects empty paths, so Substring (1) stays in range. A null answer
 				// skips the download.
-				string new_path = Dialogs.FileAlreadyInUse (f_path.Substring (1));
+				string new_path = Dialogs.FileAlreadyInUse (path.Substring (1));
 				if (new_path != null) {
 					// The download is registered before the file request is sent.
-					DownloadManager.Accept (peer, 0, f_path, new_path);
-					Cmd.RequestFile (peer, f_path);
+					DownloadManager.Accept (peer, 0, path, new_path);
+					Cmd.RequestFile (peer, path);
 				}
 			});
 		}

@@ -105,9 +105,7 @@ namespace HybridShare.Plugins.Search
 		/// </summary>
 		protected void OnFileSave (object sender, EventArgs args)
 		{
-			Gtk.TreePath path;
-			foreach (Gtk.TreePath item in iconView.SelectedItems) {
-				path = item;
+			foreach (Gtk.TreePath path in iconView.SelectedItems) {
 				UserInfo userInfo = store.GetUserInfo (path);
 				string filePath = store.GetFilePath (path);
 

@@ -97,8 +97,7 @@ namespace HybridShare.Plugins.Write
                 string filename = (string) xml.Attributes["name"];
                 filename = System.IO.Path.GetFileName(filename);
                 
-                string savePath = FileUtils.GenerateUniquePath(XmlSettings.WritablePath, filename);
-                return savePath;
+                return FileUtils.GenerateUniquePath(XmlSettings.WritablePath, filename);
             }
             return null;
         }

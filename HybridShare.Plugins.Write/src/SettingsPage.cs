@@ -40,8 +40,7 @@ namespace HybridShare.Plugins.Write
 		private void OnWritePathChanged(object sender, EventArgs args)
 		{
 			TextCombo combo = sender as TextCombo;
-			string active = combo.GetActiveText();
-			XmlSettings.WritablePath = active;
+			XmlSettings.WritablePath = combo.GetActiveText();
 			XmlSettings.Save();
 		}
 		

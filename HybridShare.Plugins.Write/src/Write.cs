@@ -32,7 +32,7 @@ namespace HybridShare.Plugins.Write
 		}
 		#endregion
 		
-		#region Intialize
+		#region Initialize
 		public override void Initialize(IHybridShare iHybridShare)
 		{
 			this.hybridShare = iHybridShare;
