@@ -14,17 +14,17 @@ bin/HybridShare.exe: $(wildcard stubs/*.cs)
 	@mkdir -p bin
 	$(MCS) $(PKGS) -out:$@ $^
 
-# A plug-in from its folder: sources in src/, Glade files and icons in data/, embedded by file name
+# A plug-in from the folder of its namespace: sources in src/, Glade files and icons in data/, embedded by file name
 define plugin
-bin/Plugins/HybridShare.Plugins.$(1).dll: bin/HybridShare.exe $(wildcard $(2)/src/*.cs) $(wildcard $(2)/data/*)
+bin/Plugins/HybridShare.Plugins.$(1).dll: bin/HybridShare.exe $(wildcard HybridShare.Plugins.$(1)/src/*.cs) $(wildcard HybridShare.Plugins.$(1)/data/*)
 	@mkdir -p bin/Plugins
-	$(MCS) $(PKGS) -target:library -r:bin/HybridShare.exe -out:$$@ $(wildcard $(2)/src/*.cs) \
-		$(foreach f,$(wildcard $(2)/data/*),-resource:$(f),$(notdir $(f)))
+	$(MCS) $(PKGS) -target:library -r:bin/HybridShare.exe -out:$$@ $(wildcard HybridShare.Plugins.$(1)/src/*.cs) \
+		$(foreach f,$(wildcard HybridShare.Plugins.$(1)/data/*),-resource:$(f),$(notdir $(f)))
 endef
-$(eval $(call plugin,AccountManager,HybridShare.Plugins.AccountManager))
-$(eval $(call plugin,PartialDownloads,HybridShare.Plugins.PartialDownloads))
-$(eval $(call plugin,Search,HybridShare.Plugins.Search))
-$(eval $(call plugin,Write,HybridShare.Plugins.Write))
+$(eval $(call plugin,AccountManager))
+$(eval $(call plugin,PartialDownloads))
+$(eval $(call plugin,Search))
+$(eval $(call plugin,Write))
 
 # Debian's mono where the Windows package bundles Mono
 bin/Mono/bin/mono.exe:
